@@ -12,21 +12,6 @@ namespace VelveTix
 {
 	// **********************************************************
 
-	public delegate void UpdatePositionHandler(double x, double y, double z, double rX, double rY, double rZ, int statusWord, int turnWord, bool motionComplete);
-	public delegate void UpdateJointsHandler(double j1, double j2, double j3, double j4, double j5, double j6, bool motionComplete);
-	public delegate void UpdateExtAxesHandler(double e1, double e2, double e3, double e4, double e5, double e6, bool motionComplete);
-	public delegate void UpdateFullPositionHandler(double a1, double a2, double a3, double a4, double a5, double a6, double x, double y, double z, double rX, double rY, double rZ, int statusWord, int turnWord, bool motionComplete);
-	public delegate void UpdateJointRangeInfoHandler(double x, double y, double z, double rX, double rY, double rZ, double a1, double a2, double a3, double a4, double a5, double a6, 
-													 double e1, double e2, double e3, double e4, double e5, double e6, double velPct, double accelPct, double jtVelPct, double jtAccelPct,
-													 double extAxisVelPct, double extAxisAccelPct);
-	public delegate void ConnectionStatusChangeHandler(bool connected);
-	public delegate void FrameWasAddedHandler();
-	public delegate void ForwardKinematicsHandler(double x, double y, double z, double rX, double rY, double rZ, int statusWord, int turnWord);
-	public delegate void InverseKinematicsHandler(double a1, double a2, double a3, double a4, double a5, double a6);
-	public delegate void UpdateToolFrameHandler(double x, double y, double z, double rX, double rY, double rZ, double a1, double a2, double a3, double a4, double a5, double a6);
-
-	// **********************************************************
-
 	public class LandaliaCore
 	{
 		private BackgroundWorker backgroundWorker1;
