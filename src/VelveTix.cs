@@ -1148,7 +1148,7 @@ namespace VelveTix
 			XmlNodeList ExtAxesVelocityList = SendXML.GetElementsByTagName("ExAxisVelocity");
 			ExtAxesVelocityList[0].InnerText = ExtAxesVelocityPct.ToString();
 
-			XmlNodeList ExtAxesAccelerationList = SendXML.GetElementsByTagName("JtAcceleration");
+			XmlNodeList ExtAxesAccelerationList = SendXML.GetElementsByTagName("ExAxisAcceleration");
 			ExtAxesAccelerationList[0].InnerText = ExtAxesAccelerationPct.ToString();
 
 			bDataReadyToSend = true;

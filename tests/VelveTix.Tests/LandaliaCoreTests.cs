@@ -88,6 +88,23 @@ namespace VelveTix.Tests
 		}
 
 		[Fact]
+		public void MoveExtAxesSendsItsSpeedsInTheExternalAxisElements()
+		{
+			using (var robot = new Robot())
+			{
+				var extAxes = new BlockingCollection<string>();
+				FullPositions(robot, extAxes);
+
+				robot.Core.MoveExtAxes(31, 32, 33, 34, 35, 36);
+				Expect(robot.Receive(), "MsgType", 20, "Ex1", 31, "Ex2", 32, "Ex3", 33, "Ex4", 34, "Ex5", 35, "Ex6", 36,
+					"ExAxisVelocity", 10, "ExAxisAcceleration", 20, "JtAcceleration", 0);
+
+				robot.Send("<RACData><MsgType>2</MsgType>" + State + "</RACData>");
+				Assert.Equal("21,22,23,24,25,26,True", Await(extAxes));
+			}
+		}
+
+		[Fact]
 		public void EachSpeedSetterSendsAllSixSpeedsKeepingEarlierOnes()
 		{
 			using (var robot = new Robot())
