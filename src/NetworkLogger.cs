@@ -19,14 +19,9 @@ namespace VelveTix
         {
             // Creates or overwrites the file at construction.
             _outFile = new StreamWriter(Filename);
+            _outFile.AutoFlush = true;
  
             this._loglevel = HowMuchInfo;
-        }
-
-        // Destructor
-        ~NetworkLogger() 
-        { 
-            _outFile.Dispose(); 
         }
 
         // Reporting of errors
