@@ -56,6 +56,13 @@ namespace VelveTix.Tests
 				var extAxes = new BlockingCollection<string>();
 				var full = FullPositions(robot, extAxes);
 
+				double x = 0, y = 0, z = 0, rx = 0, ry = 0, rz = 0;
+				robot.Core.ReadRobotPosition(ref x, ref y, ref z, ref rx, ref ry, ref rz);
+				Expect(robot.Receive(), "MsgType", 3);
+				robot.Core.GetJoints(ref x, ref y, ref z, ref rx, ref ry, ref rz);
+				Expect(robot.Receive(), "MsgType", 3);
+				robot.Core.GetExtAxes();
+				Expect(robot.Receive(), "MsgType", 3);
 				robot.Core.ReadFullRobotPosition();
 				Expect(robot.Receive(), "MsgType", 3);
 				robot.Send("<RACData><MsgType>3</MsgType>" + State + "</RACData>");
