@@ -14,17 +14,11 @@ namespace VelveTix.Tests
 		const string State = Pose + Joints + "<Status>2</Status><Turn>3</Turn>" +
 			"<Ex1>21</Ex1><Ex2>22</Ex2><Ex3>23</Ex3><Ex4>24</Ex4><Ex5>25</Ex5><Ex6>26</Ex6>";
 
-		static string Full(double a1, double a2, double a3, double a4, double a5, double a6, double x, double y, double z,
-			double rx, double ry, double rz, int status, int turn, bool done)
-		{
-			return string.Join(",", a1, a2, a3, a4, a5, a6, x, y, z, rx, ry, rz, status, turn, done);
-		}
-
 		static BlockingCollection<string> FullPositions(Robot robot, BlockingCollection<string> extAxes)
 		{
 			var full = new BlockingCollection<string>();
 			robot.Core.FullPositionUpdateCallback += (a1, a2, a3, a4, a5, a6, x, y, z, rx, ry, rz, status, turn, done) =>
-				full.Add(Full(a1, a2, a3, a4, a5, a6, x, y, z, rx, ry, rz, status, turn, done));
+				full.Add(string.Join(",", a1, a2, a3, a4, a5, a6, x, y, z, rx, ry, rz, status, turn, done));
 			robot.Core.ExtAxesUpdateCallBack += (e1, e2, e3, e4, e5, e6, done) => extAxes.Add(string.Join(",", e1, e2, e3, e4, e5, e6, done));
 			return full;
 		}
@@ -224,7 +218,6 @@ namespace VelveTix.Tests
 			{
 				robot.Core.HitRobotEStop();
 				Expect(robot.Receive(), "MsgType", 11);
-				robot.Reply(4);
 
 				robot.Core.AbortRobotProgram();
 				Expect(robot.Receive(), "MsgType", 6);

@@ -85,13 +85,10 @@ namespace VelveTix.Tests
 			stream.Write(bytes, 0, bytes.Length);
 		}
 
-		// A reply of the given type whose elements are named and valued in pairs: "XPos", 1, ...
-		public void Reply(int msgType, params object[] elements)
+		// A reply that carries only its type.
+		public void Reply(int msgType)
 		{
-			var xml = new StringBuilder("<RACData><MsgType>" + msgType + "</MsgType>");
-			for (int i = 0; i < elements.Length; i += 2)
-				xml.Append("<" + elements[i] + ">" + elements[i + 1] + "</" + elements[i] + ">");
-			Send(xml.Append("</RACData>").ToString());
+			Send("<RACData><MsgType>" + msgType + "</MsgType></RACData>");
 		}
 
 		public void Hangup()
@@ -119,15 +116,10 @@ namespace VelveTix.Tests
 			}
 		}
 
-		public static string Text(XmlDocument message, string tag)
-		{
-			return message.GetElementsByTagName(tag)[0].InnerText;
-		}
-
 		public static void Expect(XmlDocument message, params object[] elements)
 		{
 			for (int i = 0; i < elements.Length; i += 2)
-				Assert.Equal(elements[i] + "=" + elements[i + 1], elements[i] + "=" + Text(message, (string)elements[i]));
+				Assert.Equal(elements[i] + "=" + elements[i + 1], elements[i] + "=" + message.GetElementsByTagName((string)elements[i])[0].InnerText);
 		}
 
 		public static T Await<T>(BlockingCollection<T> events)
