@@ -59,7 +59,7 @@ namespace VelveTix.Tests
 				Expect(robot.Receive(), "MsgType", 3);
 				robot.Core.ReadFullRobotPosition();
 				Expect(robot.Receive(), "MsgType", 3);
-				robot.Send("<RACData><MsgType>3</MsgType>" + State + "</RACData>");
+				robot.Reply(3, State);
 
 				Assert.Equal("11,12,13,14,15,16,1,2,3,4,5,6.5,2,3,False", Await(full));
 				Assert.Equal("21,22,23,24,25,26,False", Await(extAxes));
@@ -82,7 +82,7 @@ namespace VelveTix.Tests
 				Expect(robot.Receive(), "MsgType", 9, "A1", 11, "A2", 12, "A3", 13, "A4", 14, "A5", 15, "A6", 16,
 					"JtVelocity", 5, "JtAcceleration", 10);
 
-				robot.Send("<RACData><MsgType>2</MsgType>" + State + "</RACData>");
+				robot.Reply(2, State);
 				Assert.Equal("11,12,13,14,15,16,1,2,3,4,5,6.5,2,3,True", Await(full));
 				Assert.Equal("21,22,23,24,25,26,True", Await(extAxes));
 			}
@@ -100,7 +100,7 @@ namespace VelveTix.Tests
 				Expect(robot.Receive(), "MsgType", 20, "Ex1", 31, "Ex2", 32, "Ex3", 33, "Ex4", 34, "Ex5", 35, "Ex6", 36,
 					"ExAxisVelocity", 10, "ExAxisAcceleration", 20, "JtAcceleration", 0);
 
-				robot.Send("<RACData><MsgType>2</MsgType>" + State + "</RACData>");
+				robot.Reply(2, State);
 				Assert.Equal("21,22,23,24,25,26,True", Await(extAxes));
 			}
 		}
@@ -165,12 +165,12 @@ namespace VelveTix.Tests
 
 				robot.Core.DoForwardKinematics(11, 12, 13, 14, 15, 16);
 				Expect(robot.Receive(), "MsgType", 13, "A1", 11, "A2", 12, "A3", 13, "A4", 14, "A5", 15, "A6", 16);
-				robot.Send("<RACData><MsgType>13</MsgType>" + State + "</RACData>");
+				robot.Reply(13, State);
 				Assert.Equal("1,2,3,4,5,6.5,2,3", Await(forward));
 
 				robot.Core.DoInverseKinematics(1, 2, 3, 4, 5, 6, 7, 8);
 				Expect(robot.Receive(), "MsgType", 14, "XPos", 1, "YPos", 2, "ZPos", 3, "APos", 6, "BPos", 5, "CPos", 4, "Status", 7, "Turn", 8);
-				robot.Send("<RACData><MsgType>14</MsgType>" + State + "</RACData>");
+				robot.Reply(14, State);
 				Assert.Equal("11,12,13,14,15,16", Await(inverse));
 			}
 		}
@@ -188,7 +188,7 @@ namespace VelveTix.Tests
 				Expect(robot.Receive(), "MsgType", 16, "XPos", 1, "YPos", 2, "ZPos", 3, "APos", 6, "BPos", 5, "CPos", 4);
 				robot.Core.GetRobotTCPFrameInRobotFlangeFrame();
 				Expect(robot.Receive(), "MsgType", 15);
-				robot.Send("<RACData><MsgType>15</MsgType>" + State + "</RACData>");
+				robot.Reply(15, State);
 				Assert.Equal("1,2,3,4,5,6.5,11,12,13,14,15,16", Await(tool));
 			}
 		}
@@ -204,9 +204,9 @@ namespace VelveTix.Tests
 
 				robot.Core.GetJointRanges();
 				Expect(robot.Receive(), "MsgType", 12);
-				robot.Send("<RACData><MsgType>12</MsgType>" + State + "<Velocity>31</Velocity><Acceleration>32</Acceleration>" +
+				robot.Reply(12, State + "<Velocity>31</Velocity><Acceleration>32</Acceleration>" +
 					"<JtVelocity>33</JtVelocity><JtAcceleration>34</JtAcceleration><ExAxisVelocity>35</ExAxisVelocity>" +
-					"<ExAxisAcceleration>36</ExAxisAcceleration></RACData>");
+					"<ExAxisAcceleration>36</ExAxisAcceleration>");
 				Assert.Equal("1,2,3,4,5,6.5,11,12,13,14,15,16,21,22,23,24,25,26,31,32,33,34,35,36", Await(ranges));
 			}
 		}

@@ -85,10 +85,10 @@ namespace VelveTix.Tests
 			stream.Write(bytes, 0, bytes.Length);
 		}
 
-		// A reply that carries only its type.
-		public void Reply(int msgType)
+		// A reply of the given type carrying the given elements.
+		public void Reply(int msgType, string elements = "")
 		{
-			Send("<RACData><MsgType>" + msgType + "</MsgType></RACData>");
+			Send("<RACData><MsgType>" + msgType + "</MsgType>" + elements + "</RACData>");
 		}
 
 		public void Hangup()
