@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Text;
 using System.ComponentModel;
+using System.Globalization;
 using System.Xml;
 using System.Net;
 using System.Net.Sockets;
@@ -82,7 +83,7 @@ namespace VelveTix
 		{
 			if (PositionUpdateCallback != null)
 			{
-				PositionUpdateCallback(Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(A), Convert.ToDouble(B), Convert.ToDouble(C), Convert.ToInt32(Status), Convert.ToInt32(Turn), motionComplete);
+				PositionUpdateCallback(Convert.ToDouble(x, CultureInfo.InvariantCulture), Convert.ToDouble(y, CultureInfo.InvariantCulture), Convert.ToDouble(z, CultureInfo.InvariantCulture), Convert.ToDouble(A, CultureInfo.InvariantCulture), Convert.ToDouble(B, CultureInfo.InvariantCulture), Convert.ToDouble(C, CultureInfo.InvariantCulture), Convert.ToInt32(Status), Convert.ToInt32(Turn), motionComplete);
 			}
 		}
 
@@ -92,7 +93,7 @@ namespace VelveTix
 		{
 			if (JointsUpdateCallback != null)
 			{
-				JointsUpdateCallback(Convert.ToDouble(a1), Convert.ToDouble(a2), Convert.ToDouble(a3), Convert.ToDouble(a4), Convert.ToDouble(a5), Convert.ToDouble(a6), motionComplete);
+				JointsUpdateCallback(Convert.ToDouble(a1, CultureInfo.InvariantCulture), Convert.ToDouble(a2, CultureInfo.InvariantCulture), Convert.ToDouble(a3, CultureInfo.InvariantCulture), Convert.ToDouble(a4, CultureInfo.InvariantCulture), Convert.ToDouble(a5, CultureInfo.InvariantCulture), Convert.ToDouble(a6, CultureInfo.InvariantCulture), motionComplete);
 			}
 		}
 
@@ -100,7 +101,7 @@ namespace VelveTix
 		{
 			if (ExtAxesUpdateCallBack != null)
 			{
-				ExtAxesUpdateCallBack(Convert.ToDouble(e1), Convert.ToDouble(e2), Convert.ToDouble(e3), Convert.ToDouble(e4), Convert.ToDouble(e5), Convert.ToDouble(e6), motionComplete);
+				ExtAxesUpdateCallBack(Convert.ToDouble(e1, CultureInfo.InvariantCulture), Convert.ToDouble(e2, CultureInfo.InvariantCulture), Convert.ToDouble(e3, CultureInfo.InvariantCulture), Convert.ToDouble(e4, CultureInfo.InvariantCulture), Convert.ToDouble(e5, CultureInfo.InvariantCulture), Convert.ToDouble(e6, CultureInfo.InvariantCulture), motionComplete);
 			}
 		}
 
@@ -122,8 +123,8 @@ namespace VelveTix
 			if (shuttingDown) return;
 			if (FullPositionUpdateCallback != null)
 			{
-				FullPositionUpdateCallback(Convert.ToDouble(a1), Convert.ToDouble(a2), Convert.ToDouble(a3), Convert.ToDouble(a4), Convert.ToDouble(a5), Convert.ToDouble(a6),
-										   Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(A), Convert.ToDouble(B), Convert.ToDouble(C), Convert.ToInt32(Status), Convert.ToInt32(Turn), motionComplete);
+				FullPositionUpdateCallback(Convert.ToDouble(a1, CultureInfo.InvariantCulture), Convert.ToDouble(a2, CultureInfo.InvariantCulture), Convert.ToDouble(a3, CultureInfo.InvariantCulture), Convert.ToDouble(a4, CultureInfo.InvariantCulture), Convert.ToDouble(a5, CultureInfo.InvariantCulture), Convert.ToDouble(a6, CultureInfo.InvariantCulture),
+										   Convert.ToDouble(x, CultureInfo.InvariantCulture), Convert.ToDouble(y, CultureInfo.InvariantCulture), Convert.ToDouble(z, CultureInfo.InvariantCulture), Convert.ToDouble(A, CultureInfo.InvariantCulture), Convert.ToDouble(B, CultureInfo.InvariantCulture), Convert.ToDouble(C, CultureInfo.InvariantCulture), Convert.ToInt32(Status), Convert.ToInt32(Turn), motionComplete);
 			}
 		}
 
@@ -138,11 +139,11 @@ namespace VelveTix
 			if (JointRangeInfoCallback != null)
 			{
 				JointRangeInfoCallback(
-					Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(A), Convert.ToDouble(B), Convert.ToDouble(C),
-					Convert.ToDouble(a1), Convert.ToDouble(a2), Convert.ToDouble(a3), Convert.ToDouble(a4), Convert.ToDouble(a5), Convert.ToDouble(a6),
-					Convert.ToDouble(e1), Convert.ToDouble(e2), Convert.ToDouble(e3), Convert.ToDouble(e4), Convert.ToDouble(e5), Convert.ToDouble(e6),
-					Convert.ToDouble(VelocityPct), Convert.ToDouble(AccelerationPct), Convert.ToDouble(JtVelocityPct),
-					Convert.ToDouble(JtAccelerationPct), Convert.ToDouble(ExAxisVelocityPct), Convert.ToDouble(ExAxisAccelerationPct));
+					Convert.ToDouble(x, CultureInfo.InvariantCulture), Convert.ToDouble(y, CultureInfo.InvariantCulture), Convert.ToDouble(z, CultureInfo.InvariantCulture), Convert.ToDouble(A, CultureInfo.InvariantCulture), Convert.ToDouble(B, CultureInfo.InvariantCulture), Convert.ToDouble(C, CultureInfo.InvariantCulture),
+					Convert.ToDouble(a1, CultureInfo.InvariantCulture), Convert.ToDouble(a2, CultureInfo.InvariantCulture), Convert.ToDouble(a3, CultureInfo.InvariantCulture), Convert.ToDouble(a4, CultureInfo.InvariantCulture), Convert.ToDouble(a5, CultureInfo.InvariantCulture), Convert.ToDouble(a6, CultureInfo.InvariantCulture),
+					Convert.ToDouble(e1, CultureInfo.InvariantCulture), Convert.ToDouble(e2, CultureInfo.InvariantCulture), Convert.ToDouble(e3, CultureInfo.InvariantCulture), Convert.ToDouble(e4, CultureInfo.InvariantCulture), Convert.ToDouble(e5, CultureInfo.InvariantCulture), Convert.ToDouble(e6, CultureInfo.InvariantCulture),
+					Convert.ToDouble(VelocityPct, CultureInfo.InvariantCulture), Convert.ToDouble(AccelerationPct, CultureInfo.InvariantCulture), Convert.ToDouble(JtVelocityPct, CultureInfo.InvariantCulture),
+					Convert.ToDouble(JtAccelerationPct, CultureInfo.InvariantCulture), Convert.ToDouble(ExAxisVelocityPct, CultureInfo.InvariantCulture), Convert.ToDouble(ExAxisAccelerationPct, CultureInfo.InvariantCulture));
 			}
 		}
 
@@ -153,7 +154,7 @@ namespace VelveTix
 			if (shuttingDown) return;
 			if (ForwardKinematicsCallback != null)
 			{
-				ForwardKinematicsCallback(Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(A), Convert.ToDouble(B), Convert.ToDouble(C), Convert.ToInt32(Status), Convert.ToInt32(Turn));
+				ForwardKinematicsCallback(Convert.ToDouble(x, CultureInfo.InvariantCulture), Convert.ToDouble(y, CultureInfo.InvariantCulture), Convert.ToDouble(z, CultureInfo.InvariantCulture), Convert.ToDouble(A, CultureInfo.InvariantCulture), Convert.ToDouble(B, CultureInfo.InvariantCulture), Convert.ToDouble(C, CultureInfo.InvariantCulture), Convert.ToInt32(Status), Convert.ToInt32(Turn));
 			}
 		}
 
@@ -164,7 +165,7 @@ namespace VelveTix
 			if (shuttingDown) return;
 			if (InverseKinematicsCallback != null)
 			{
-				InverseKinematicsCallback(Convert.ToDouble(a1), Convert.ToDouble(a2), Convert.ToDouble(a3), Convert.ToDouble(a4), Convert.ToDouble(a5), Convert.ToDouble(a6));
+				InverseKinematicsCallback(Convert.ToDouble(a1, CultureInfo.InvariantCulture), Convert.ToDouble(a2, CultureInfo.InvariantCulture), Convert.ToDouble(a3, CultureInfo.InvariantCulture), Convert.ToDouble(a4, CultureInfo.InvariantCulture), Convert.ToDouble(a5, CultureInfo.InvariantCulture), Convert.ToDouble(a6, CultureInfo.InvariantCulture));
 			}
 		}
 
@@ -175,8 +176,8 @@ namespace VelveTix
 			if (shuttingDown) return;
 			if (ToolFrameInfoCallback != null)
 			{
-				ToolFrameInfoCallback(Convert.ToDouble(x), Convert.ToDouble(y), Convert.ToDouble(z), Convert.ToDouble(A), Convert.ToDouble(B), Convert.ToDouble(C), 
-					Convert.ToDouble(a1), Convert.ToDouble(a2), Convert.ToDouble(a3), Convert.ToDouble(a4), Convert.ToDouble(a5), Convert.ToDouble(a6));
+				ToolFrameInfoCallback(Convert.ToDouble(x, CultureInfo.InvariantCulture), Convert.ToDouble(y, CultureInfo.InvariantCulture), Convert.ToDouble(z, CultureInfo.InvariantCulture), Convert.ToDouble(A, CultureInfo.InvariantCulture), Convert.ToDouble(B, CultureInfo.InvariantCulture), Convert.ToDouble(C, CultureInfo.InvariantCulture), 
+					Convert.ToDouble(a1, CultureInfo.InvariantCulture), Convert.ToDouble(a2, CultureInfo.InvariantCulture), Convert.ToDouble(a3, CultureInfo.InvariantCulture), Convert.ToDouble(a4, CultureInfo.InvariantCulture), Convert.ToDouble(a5, CultureInfo.InvariantCulture), Convert.ToDouble(a6, CultureInfo.InvariantCulture));
 			}
 		}
 
@@ -736,22 +737,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "10";
 
 			XmlNodeList VelocityPctList = SendXML.GetElementsByTagName("Velocity");
-			VelocityPctList[0].InnerText = VelocityPct.ToString();
+			VelocityPctList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationPctList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationPctList[0].InnerText = AccelerationPct.ToString();
+			AccelerationPctList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtVelocityPctList = SendXML.GetElementsByTagName("JtVelocity");
-			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString();
+			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtAccelerationPctList = SendXML.GetElementsByTagName("JtAcceleration");
-			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString();
+			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisVelocityPctList = SendXML.GetElementsByTagName("ExAxisVelocity");
-			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString();
+			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisAccelerationPctList = SendXML.GetElementsByTagName("ExAxisAcceleration");
-			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString();
+			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 		}
@@ -774,22 +775,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "10";
 
 			XmlNodeList VelocityPctList = SendXML.GetElementsByTagName("Velocity");
-			VelocityPctList[0].InnerText = VelocityPct.ToString();
+			VelocityPctList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationPctList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationPctList[0].InnerText = AccelerationPct.ToString();
+			AccelerationPctList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtVelocityPctList = SendXML.GetElementsByTagName("JtVelocity");
-			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString();
+			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtAccelerationPctList = SendXML.GetElementsByTagName("JtAcceleration");
-			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString();
+			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisVelocityPctList = SendXML.GetElementsByTagName("ExAxisVelocity");
-			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString();
+			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisAccelerationPctList = SendXML.GetElementsByTagName("ExAxisAcceleration");
-			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString();
+			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 		}
@@ -812,22 +813,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "10";
 
 			XmlNodeList VelocityPctList = SendXML.GetElementsByTagName("Velocity");
-			VelocityPctList[0].InnerText = VelocityPct.ToString();
+			VelocityPctList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationPctList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationPctList[0].InnerText = AccelerationPct.ToString();
+			AccelerationPctList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtVelocityPctList = SendXML.GetElementsByTagName("JtVelocity");
-			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString();
+			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtAccelerationPctList = SendXML.GetElementsByTagName("JtAcceleration");
-			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString();
+			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisVelocityPctList = SendXML.GetElementsByTagName("ExAxisVelocity");
-			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString();
+			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisAccelerationPctList = SendXML.GetElementsByTagName("ExAxisAcceleration");
-			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString();
+			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 		}
@@ -849,22 +850,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "10";
 
 			XmlNodeList VelocityPctList = SendXML.GetElementsByTagName("Velocity");
-			VelocityPctList[0].InnerText = VelocityPct.ToString();
+			VelocityPctList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationPctList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationPctList[0].InnerText = AccelerationPct.ToString();
+			AccelerationPctList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtVelocityPctList = SendXML.GetElementsByTagName("JtVelocity");
-			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString();
+			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtAccelerationPctList = SendXML.GetElementsByTagName("JtAcceleration");
-			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString();
+			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisVelocityPctList = SendXML.GetElementsByTagName("ExAxisVelocity");
-			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString();
+			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisAccelerationPctList = SendXML.GetElementsByTagName("ExAxisAcceleration");
-			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString();
+			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 		}
@@ -887,22 +888,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "10";
 
 			XmlNodeList VelocityPctList = SendXML.GetElementsByTagName("Velocity");
-			VelocityPctList[0].InnerText = VelocityPct.ToString();
+			VelocityPctList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationPctList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationPctList[0].InnerText = AccelerationPct.ToString();
+			AccelerationPctList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtVelocityPctList = SendXML.GetElementsByTagName("JtVelocity");
-			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString();
+			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtAccelerationPctList = SendXML.GetElementsByTagName("JtAcceleration");
-			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString();
+			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisVelocityPctList = SendXML.GetElementsByTagName("ExAxisVelocity");
-			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString();
+			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisAccelerationPctList = SendXML.GetElementsByTagName("ExAxisAcceleration");
-			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString();
+			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 		}
@@ -925,22 +926,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "10";
 
 			XmlNodeList VelocityPctList = SendXML.GetElementsByTagName("Velocity");
-			VelocityPctList[0].InnerText = VelocityPct.ToString();
+			VelocityPctList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationPctList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationPctList[0].InnerText = AccelerationPct.ToString();
+			AccelerationPctList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtVelocityPctList = SendXML.GetElementsByTagName("JtVelocity");
-			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString();
+			JtVelocityPctList[0].InnerText = JtVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtAccelerationPctList = SendXML.GetElementsByTagName("JtAcceleration");
-			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString();
+			JtAccelerationPctList[0].InnerText = JtAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisVelocityPctList = SendXML.GetElementsByTagName("ExAxisVelocity");
-			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString();
+			ExAxisVelocityPctList[0].InnerText = ExtAxesVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExAxisAccelerationPctList = SendXML.GetElementsByTagName("ExAxisAcceleration");
-			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString();
+			ExAxisAccelerationPctList[0].InnerText = ExtAxesAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 		}
@@ -998,22 +999,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "8";
 
 			XmlNodeList XList = SendXML.GetElementsByTagName("XPos");
-			XList[0].InnerText = x.ToString();
+			XList[0].InnerText = x.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList YList = SendXML.GetElementsByTagName("YPos");
-			YList[0].InnerText = y.ToString();
+			YList[0].InnerText = y.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ZList = SendXML.GetElementsByTagName("ZPos");
-			ZList[0].InnerText = z.ToString();
+			ZList[0].InnerText = z.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AList = SendXML.GetElementsByTagName("APos");
-			AList[0].InnerText = rz.ToString();
+			AList[0].InnerText = rz.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList BList = SendXML.GetElementsByTagName("BPos");
-			BList[0].InnerText = ry.ToString();
+			BList[0].InnerText = ry.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList CList = SendXML.GetElementsByTagName("CPos");
-			CList[0].InnerText = rx.ToString();
+			CList[0].InnerText = rx.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList StatusList = SendXML.GetElementsByTagName("Status");
 			StatusList[0].InnerText = status.ToString();
@@ -1022,10 +1023,10 @@ namespace VelveTix
 			TurnList[0].InnerText = turn.ToString();
 
 			XmlNodeList VelocityList = SendXML.GetElementsByTagName("Velocity");
-			VelocityList[0].InnerText = VelocityPct.ToString();
+			VelocityList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationList[0].InnerText = AccelerationPct.ToString();
+			AccelerationList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 
@@ -1066,28 +1067,28 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "9";
 
 			XmlNodeList A1List = SendXML.GetElementsByTagName("A1");
-			A1List[0].InnerText = j1.ToString();
+			A1List[0].InnerText = j1.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A2List = SendXML.GetElementsByTagName("A2");
-			A2List[0].InnerText = j2.ToString();
+			A2List[0].InnerText = j2.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A3List = SendXML.GetElementsByTagName("A3");
-			A3List[0].InnerText = j3.ToString();
+			A3List[0].InnerText = j3.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A4List = SendXML.GetElementsByTagName("A4");
-			A4List[0].InnerText = j4.ToString();
+			A4List[0].InnerText = j4.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A5List = SendXML.GetElementsByTagName("A5");
-			A5List[0].InnerText = j5.ToString();
+			A5List[0].InnerText = j5.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A6List = SendXML.GetElementsByTagName("A6");
-			A6List[0].InnerText = j6.ToString();
+			A6List[0].InnerText = j6.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtVelocityList = SendXML.GetElementsByTagName("JtVelocity");
-			JtVelocityList[0].InnerText = JtVelocityPct.ToString();
+			JtVelocityList[0].InnerText = JtVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtAccelerationList = SendXML.GetElementsByTagName("JtAcceleration");
-			JtAccelerationList[0].InnerText = JtAccelerationPct.ToString();
+			JtAccelerationList[0].InnerText = JtAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 
@@ -1128,28 +1129,28 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "20";
 
 			XmlNodeList A1List = SendXML.GetElementsByTagName("Ex1");
-			A1List[0].InnerText = j1.ToString();
+			A1List[0].InnerText = j1.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A2List = SendXML.GetElementsByTagName("Ex2");
-			A2List[0].InnerText = j2.ToString();
+			A2List[0].InnerText = j2.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A3List = SendXML.GetElementsByTagName("Ex3");
-			A3List[0].InnerText = j3.ToString();
+			A3List[0].InnerText = j3.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A4List = SendXML.GetElementsByTagName("Ex4");
-			A4List[0].InnerText = j4.ToString();
+			A4List[0].InnerText = j4.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A5List = SendXML.GetElementsByTagName("Ex5");
-			A5List[0].InnerText = j5.ToString();
+			A5List[0].InnerText = j5.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A6List = SendXML.GetElementsByTagName("Ex6");
-			A6List[0].InnerText = j6.ToString();
+			A6List[0].InnerText = j6.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExtAxesVelocityList = SendXML.GetElementsByTagName("ExAxisVelocity");
-			ExtAxesVelocityList[0].InnerText = ExtAxesVelocityPct.ToString();
+			ExtAxesVelocityList[0].InnerText = ExtAxesVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExtAxesAccelerationList = SendXML.GetElementsByTagName("ExAxisAcceleration");
-			ExtAxesAccelerationList[0].InnerText = ExtAxesAccelerationPct.ToString();
+			ExtAxesAccelerationList[0].InnerText = ExtAxesAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 
@@ -1174,22 +1175,22 @@ namespace VelveTix
 			ProgNumList[0].InnerText = index.ToString();
 
 			XmlNodeList XList = SendXML.GetElementsByTagName("XPos");
-			XList[0].InnerText = x.ToString();
+			XList[0].InnerText = x.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList YList = SendXML.GetElementsByTagName("YPos");
-			YList[0].InnerText = y.ToString();
+			YList[0].InnerText = y.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ZList = SendXML.GetElementsByTagName("ZPos");
-			ZList[0].InnerText = z.ToString();
+			ZList[0].InnerText = z.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AList = SendXML.GetElementsByTagName("APos");
-			AList[0].InnerText = rz.ToString();
+			AList[0].InnerText = rz.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList BList = SendXML.GetElementsByTagName("BPos");
-			BList[0].InnerText = ry.ToString();
+			BList[0].InnerText = ry.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList CList = SendXML.GetElementsByTagName("CPos");
-			CList[0].InnerText = rx.ToString();
+			CList[0].InnerText = rx.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList StatusList = SendXML.GetElementsByTagName("Status");
 			StatusList[0].InnerText = status.ToString();
@@ -1198,10 +1199,10 @@ namespace VelveTix
 			TurnList[0].InnerText = turn.ToString();
 
 			XmlNodeList VelocityList = SendXML.GetElementsByTagName("Velocity");
-			VelocityList[0].InnerText = VelocityPct.ToString();
+			VelocityList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationList[0].InnerText = AccelerationPct.ToString();
+			AccelerationList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 
@@ -1226,34 +1227,34 @@ namespace VelveTix
 			ProgNumList[0].InnerText = index.ToString();
 
 			XmlNodeList A1List = SendXML.GetElementsByTagName("A1");
-			A1List[0].InnerText = j1.ToString();
+			A1List[0].InnerText = j1.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A2List = SendXML.GetElementsByTagName("A2");
-			A2List[0].InnerText = j2.ToString();
+			A2List[0].InnerText = j2.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A3List = SendXML.GetElementsByTagName("A3");
-			A3List[0].InnerText = j3.ToString();
+			A3List[0].InnerText = j3.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A4List = SendXML.GetElementsByTagName("A4");
-			A4List[0].InnerText = j4.ToString();
+			A4List[0].InnerText = j4.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A5List = SendXML.GetElementsByTagName("A5");
-			A5List[0].InnerText = j5.ToString();
+			A5List[0].InnerText = j5.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A6List = SendXML.GetElementsByTagName("A6");
-			A6List[0].InnerText = j6.ToString();
+			A6List[0].InnerText = j6.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList VelocityList = SendXML.GetElementsByTagName("Velocity");
-			VelocityList[0].InnerText = VelocityPct.ToString();
+			VelocityList[0].InnerText = VelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AccelerationList = SendXML.GetElementsByTagName("Acceleration");
-			AccelerationList[0].InnerText = AccelerationPct.ToString();
+			AccelerationList[0].InnerText = AccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtVelocityList = SendXML.GetElementsByTagName("JtVelocity");
-			JtVelocityList[0].InnerText = JtVelocityPct.ToString();
+			JtVelocityList[0].InnerText = JtVelocityPct.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList JtAccelerationList = SendXML.GetElementsByTagName("JtAcceleration");
-			JtAccelerationList[0].InnerText = JtAccelerationPct.ToString();
+			JtAccelerationList[0].InnerText = JtAccelerationPct.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 
@@ -1319,22 +1320,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "14";
 
 			XmlNodeList XList = SendXML.GetElementsByTagName("XPos");
-			XList[0].InnerText = x.ToString();
+			XList[0].InnerText = x.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList YList = SendXML.GetElementsByTagName("YPos");
-			YList[0].InnerText = y.ToString();
+			YList[0].InnerText = y.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ZList = SendXML.GetElementsByTagName("ZPos");
-			ZList[0].InnerText = z.ToString();
+			ZList[0].InnerText = z.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AList = SendXML.GetElementsByTagName("APos");
-			AList[0].InnerText = rz.ToString();
+			AList[0].InnerText = rz.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList BList = SendXML.GetElementsByTagName("BPos");
-			BList[0].InnerText = ry.ToString();
+			BList[0].InnerText = ry.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList CList = SendXML.GetElementsByTagName("CPos");
-			CList[0].InnerText = rx.ToString();
+			CList[0].InnerText = rx.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList StatusList = SendXML.GetElementsByTagName("Status");
 			StatusList[0].InnerText = status.ToString();
@@ -1362,22 +1363,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "13";
 
 			XmlNodeList A1 = SendXML.GetElementsByTagName("A1");
-			A1[0].InnerText = j1.ToString();
+			A1[0].InnerText = j1.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A2 = SendXML.GetElementsByTagName("A2");
-			A2[0].InnerText = j2.ToString();
+			A2[0].InnerText = j2.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A3 = SendXML.GetElementsByTagName("A3");
-			A3[0].InnerText = j3.ToString();
+			A3[0].InnerText = j3.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A4 = SendXML.GetElementsByTagName("A4");
-			A4[0].InnerText = j4.ToString();
+			A4[0].InnerText = j4.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A5 = SendXML.GetElementsByTagName("A5");
-			A5[0].InnerText = j5.ToString();
+			A5[0].InnerText = j5.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList A6 = SendXML.GetElementsByTagName("A6");
-			A6[0].InnerText = j6.ToString();
+			A6[0].InnerText = j6.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 
@@ -1418,22 +1419,22 @@ namespace VelveTix
 			MsgTypeList[0].InnerText = "16";
 
 			XmlNodeList XList = SendXML.GetElementsByTagName("XPos");
-			XList[0].InnerText = x.ToString();
+			XList[0].InnerText = x.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList YList = SendXML.GetElementsByTagName("YPos");
-			YList[0].InnerText = y.ToString();
+			YList[0].InnerText = y.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ZList = SendXML.GetElementsByTagName("ZPos");
-			ZList[0].InnerText = z.ToString();
+			ZList[0].InnerText = z.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList AList = SendXML.GetElementsByTagName("APos");
-			AList[0].InnerText = rz.ToString();
+			AList[0].InnerText = rz.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList BList = SendXML.GetElementsByTagName("BPos");
-			BList[0].InnerText = ry.ToString();
+			BList[0].InnerText = ry.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList CList = SendXML.GetElementsByTagName("CPos");
-			CList[0].InnerText = rx.ToString();
+			CList[0].InnerText = rx.ToString(CultureInfo.InvariantCulture);
 
 			bDataReadyToSend = true;
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -85,6 +86,27 @@ namespace VelveTix.Tests
 				robot.Reply(2, State);
 				Assert.Equal("11,12,13,14,15,16,1,2,3,4,5,6.5,2,3,True", Await(full));
 				Assert.Equal("21,22,23,24,25,26,True", Await(extAxes));
+			}
+
+			// A host in a comma-decimal locale still sends and reads the robot's point decimals.
+			var hostCulture = Thread.CurrentThread.CurrentCulture;
+			CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				using (var robot = new Robot())
+				{
+					var cPos = new BlockingCollection<double>();
+					robot.Core.FullPositionUpdateCallback += (a1, a2, a3, a4, a5, a6, x, y, z, rx, ry, rz, status, turn, done) => cPos.Add(rz);
+					robot.Core.DriveToRobotPosition(1.5, 2, 3, 4, 5, 6, 7, 8);
+					Expect(robot.Receive(), "XPos", "1.5");
+					robot.Reply(2, State);
+					Assert.Equal(6.5, Await(cPos));
+				}
+			}
+			finally
+			{
+				CultureInfo.DefaultThreadCurrentCulture = null;
+				Thread.CurrentThread.CurrentCulture = hostCulture;
 			}
 		}
 
@@ -247,6 +269,15 @@ namespace VelveTix.Tests
 			core.PositionUpdateCallback += (x, y, z, rx, ry, rz, status, turn, done) => got = string.Join(",", x, y, z, rx, ry, rz, status, turn, done);
 			Assert.True(core.TellMeSomething("anything"));
 			Assert.Equal("1.1,2.2,3.3,45.5,90.9058,180.321,5,18,False", got);
+
+			// A host in a comma-decimal locale gets the same numbers.
+			var hostCulture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			double first = 0;
+			core.PositionUpdateCallback += (x, y, z, rx, ry, rz, status, turn, done) => first = x;
+			core.TellMeSomething("anything");
+			Thread.CurrentThread.CurrentCulture = hostCulture;
+			Assert.Equal(1.1, first);
 		}
 
 		[Fact]
