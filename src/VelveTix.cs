@@ -452,8 +452,7 @@ namespace VelveTix
 								continue;
 							}
 
-							// treat timeout as completed message for
-							// debug only
+							// treat timeout as completed message
 						}
 						else
 						{
@@ -464,7 +463,8 @@ namespace VelveTix
 						}
 					}
 
-					int count = sHandler.Receive(ByteBuffer);
+					// after a timeout there is nothing to receive: handle the message already read
+					int count = (ReadList.Count == 1) ? sHandler.Receive(ByteBuffer) : -1;
 
 					if (count == 0)
 					{
@@ -481,7 +481,10 @@ namespace VelveTix
 						break;
 					}
 
-					accumString += System.Text.Encoding.ASCII.GetString(ByteBuffer, 0, count);
+					if (count > 0)
+					{
+						accumString += System.Text.Encoding.ASCII.GetString(ByteBuffer, 0, count);
+					}
 
 					int CmdStartPos = accumString.IndexOf(cmdStart);
 					int CmdEndPos = accumString.IndexOf(cmdEnd);
@@ -635,8 +638,7 @@ namespace VelveTix
 					}
 					else
 					{
-						sHandler.Close();
-						return;
+						break;
 					}
 				}
 				catch (Exception)
@@ -654,6 +656,7 @@ namespace VelveTix
 
 			// Connection lost – notify user
 			this.bAbortRcvThread = true;
+			bConnected = false;
 			if (!shuttingDown)
 			{
 				this.bAbortRcvThread = true;

@@ -251,12 +251,14 @@ namespace VelveTix.Tests
 			}
 		}
 
-		[Fact]
-		public void RobotDroppingTheConnectionIsReported()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void RobotDroppingTheConnectionIsReported(bool reset)
 		{
 			using (var robot = new Robot())
 			{
-				robot.Hangup();
+				robot.Hangup(reset);
 				Assert.False(Await(robot.ConnectionChanges));
 			}
 		}

@@ -91,9 +91,12 @@ namespace VelveTix.Tests
 			Send("<RACData><MsgType>" + msgType + "</MsgType>" + elements + "</RACData>");
 		}
 
-		public void Hangup()
+		// A reset is how a failing network or a crashed controller ends the connection.
+		public void Hangup(bool reset = false)
 		{
-			client.Close();
+			if (reset)
+				client.Client.LingerState = new LingerOption(true, 0);
+			client.Client.Close();
 			client = null;
 		}
 
