@@ -347,7 +347,7 @@ namespace VelveTix
 				}
 				catch (SocketException e)
 				{
-					if (e.ErrorCode == 10035)
+					if (e.ErrorCode == (int)SocketError.WouldBlock)
 					{
 						// nothing, this is ok
 					}
@@ -632,7 +632,7 @@ namespace VelveTix
 				}
 				catch (SocketException e)
 				{
-					if (e.ErrorCode == 10035)
+					if (e.ErrorCode == (int)SocketError.WouldBlock)
 					{
 						// do nothing
 					}
