@@ -535,19 +535,19 @@ namespace VelveTix
 					XmlNodeList A4List = RcvXML.GetElementsByTagName("A4");
 					XmlNodeList A5List = RcvXML.GetElementsByTagName("A5");
 					XmlNodeList A6List = RcvXML.GetElementsByTagName("A6");
-					XmlNodeList e1 = RcvXML.GetElementsByTagName("ExternalAxes");
+					XmlNodeList ExternalAxesList = RcvXML.GetElementsByTagName("ExternalAxes");
 					XmlNodeList Ex1 = RcvXML.GetElementsByTagName("Ex1");
 					XmlNodeList Ex2 = RcvXML.GetElementsByTagName("Ex2");
 					XmlNodeList Ex3 = RcvXML.GetElementsByTagName("Ex3");
 					XmlNodeList Ex4 = RcvXML.GetElementsByTagName("Ex4");
 					XmlNodeList Ex5 = RcvXML.GetElementsByTagName("Ex5");
 					XmlNodeList Ex6 = RcvXML.GetElementsByTagName("Ex6");
-					XmlNodeList VelocityPct = RcvXML.GetElementsByTagName("Velocity");
-					XmlNodeList AccelerationPct = RcvXML.GetElementsByTagName("Acceleration");
-					XmlNodeList JtVelocityPct = RcvXML.GetElementsByTagName("JtVelocity");
-					XmlNodeList JtAccelerationPct = RcvXML.GetElementsByTagName("JtAcceleration");
-					XmlNodeList ExAxisVelocityPct = RcvXML.GetElementsByTagName("ExAxisVelocity");
-					XmlNodeList ExAxisAccelerationPct = RcvXML.GetElementsByTagName("ExAxisAcceleration");
+					XmlNodeList VelocityList = RcvXML.GetElementsByTagName("Velocity");
+					XmlNodeList AccelerationList = RcvXML.GetElementsByTagName("Acceleration");
+					XmlNodeList JtVelocityList = RcvXML.GetElementsByTagName("JtVelocity");
+					XmlNodeList JtAccelerationList = RcvXML.GetElementsByTagName("JtAcceleration");
+					XmlNodeList ExAxisVelocityList = RcvXML.GetElementsByTagName("ExAxisVelocity");
+					XmlNodeList ExAxisAccelerationList = RcvXML.GetElementsByTagName("ExAxisAcceleration");
 					XmlNodeList AtHomeList = RcvXML.GetElementsByTagName("AtHome");
 					XmlNodeList AtStartList = RcvXML.GetElementsByTagName("AtStart");
 					XmlNodeList ErrorList = RcvXML.GetElementsByTagName("Error");
@@ -595,8 +595,8 @@ namespace VelveTix
 							this.FireJointRangeUpdate(A1List[0].InnerText, A2List[0].InnerText, A3List[0].InnerText, A4List[0].InnerText, A5List[0].InnerText, A6List[0].InnerText,
 								XList[0].InnerText, YList[0].InnerText, ZList[0].InnerText, AList[0].InnerText, BList[0].InnerText, CList[0].InnerText,
 								Ex1[0].InnerText, Ex2[0].InnerText, Ex3[0].InnerText, Ex4[0].InnerText, Ex5[0].InnerText, Ex6[0].InnerText,
-								VelocityPct[0].InnerText, AccelerationPct[0].InnerText, JtVelocityPct[0].InnerText,
-								JtAccelerationPct[0].InnerText, ExAxisVelocityPct[0].InnerText, ExAxisAccelerationPct[0].InnerText);
+								VelocityList[0].InnerText, AccelerationList[0].InnerText, JtVelocityList[0].InnerText,
+								JtAccelerationList[0].InnerText, ExAxisVelocityList[0].InnerText, ExAxisAccelerationList[0].InnerText);
 
 							SetStatus("Joint Range Info has been retrieved.");
 							break;
