@@ -1131,23 +1131,23 @@ namespace VelveTix
 			XmlNodeList MsgTypeList = SendXML.GetElementsByTagName("MsgType");
 			MsgTypeList[0].InnerText = "20";
 
-			XmlNodeList A1List = SendXML.GetElementsByTagName("Ex1");
-			A1List[0].InnerText = j1.ToString(CultureInfo.InvariantCulture);
+			XmlNodeList Ex1List = SendXML.GetElementsByTagName("Ex1");
+			Ex1List[0].InnerText = j1.ToString(CultureInfo.InvariantCulture);
 
-			XmlNodeList A2List = SendXML.GetElementsByTagName("Ex2");
-			A2List[0].InnerText = j2.ToString(CultureInfo.InvariantCulture);
+			XmlNodeList Ex2List = SendXML.GetElementsByTagName("Ex2");
+			Ex2List[0].InnerText = j2.ToString(CultureInfo.InvariantCulture);
 
-			XmlNodeList A3List = SendXML.GetElementsByTagName("Ex3");
-			A3List[0].InnerText = j3.ToString(CultureInfo.InvariantCulture);
+			XmlNodeList Ex3List = SendXML.GetElementsByTagName("Ex3");
+			Ex3List[0].InnerText = j3.ToString(CultureInfo.InvariantCulture);
 
-			XmlNodeList A4List = SendXML.GetElementsByTagName("Ex4");
-			A4List[0].InnerText = j4.ToString(CultureInfo.InvariantCulture);
+			XmlNodeList Ex4List = SendXML.GetElementsByTagName("Ex4");
+			Ex4List[0].InnerText = j4.ToString(CultureInfo.InvariantCulture);
 
-			XmlNodeList A5List = SendXML.GetElementsByTagName("Ex5");
-			A5List[0].InnerText = j5.ToString(CultureInfo.InvariantCulture);
+			XmlNodeList Ex5List = SendXML.GetElementsByTagName("Ex5");
+			Ex5List[0].InnerText = j5.ToString(CultureInfo.InvariantCulture);
 
-			XmlNodeList A6List = SendXML.GetElementsByTagName("Ex6");
-			A6List[0].InnerText = j6.ToString(CultureInfo.InvariantCulture);
+			XmlNodeList Ex6List = SendXML.GetElementsByTagName("Ex6");
+			Ex6List[0].InnerText = j6.ToString(CultureInfo.InvariantCulture);
 
 			XmlNodeList ExtAxesVelocityList = SendXML.GetElementsByTagName("ExAxisVelocity");
 			ExtAxesVelocityList[0].InnerText = ExtAxesVelocityPct.ToString(CultureInfo.InvariantCulture);
